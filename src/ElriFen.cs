@@ -272,7 +272,7 @@ namespace ElriFen
                 var assembly = Path.GetFullPath(root.SelectSingleNode("Assembly").InnerText);
                 // The trailing separator stops a sibling folder whose name merely starts with
                 // "ArchThermalStudio" from passing the prefix test.
-                var applicationRoot = Path.GetFullPath(ApplicationRoot).TrimEnd('\\') + "\\";
+                var applicationRoot = Path.GetFullPath(ApplicationRoot).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
                 if (!String.Equals(id, Program.AddInId, StringComparison.OrdinalIgnoreCase) ||
                     className != Program.ClassName) return false;
                 // A manifest that uses AddInId must point at the main DLL somewhere under
