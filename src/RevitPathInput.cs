@@ -14,7 +14,7 @@ internal static class RevitPathInput {
         if (String.IsNullOrWhiteSpace(text)) return false;
         string full;
         // Pasted paths often come wrapped in quotes.
-        try { full = Path.GetFullPath(text.Trim().Trim('"')); } catch (Exception) { return false; }
+        try { full = Path.GetFullPath(text.Trim().Trim('"')); } catch { return false; }
         var years = Program.Years.Where(y => validate(full, y)).ToArray();
         if (years.Length != 1) return false;
         directory = full; year = years[0];
