@@ -352,7 +352,7 @@ namespace ElriFen
                     File.WriteAllBytes(target, file.Bytes);
                     // Each file is re-read after writing to catch disk or antivirus corruption
                     // before the release is published.
-                    if (Program.Hash(File.ReadAllBytes(target)) != file.Hash) throw new IOException("Extracted file failed integrity verification.");
+                    if (!String.Equals(Program.Hash(File.ReadAllBytes(target)), file.Hash, StringComparison.OrdinalIgnoreCase)) throw new IOException("Extracted file failed integrity verification.");
                 }
                 if (failAt == "after-extract-" + year) throw new IOException("Injected extraction failure.");
                 // An existing release folder is never overwritten, because an active manifest may
@@ -364,7 +364,7 @@ namespace ElriFen
                     foreach (var file in files)
                     {
                         var target = Path.Combine(release, file.Name);
-                        if (!File.Exists(target) || Program.Hash(File.ReadAllBytes(target)) != file.Hash)
+                        if (!File.Exists(target) || !String.Equals(Program.Hash(File.ReadAllBytes(target)), file.Hash, StringComparison.OrdinalIgnoreCase))
                             throw new IOException("An installed package is damaged. No active installation was changed.");
                     }
                 }

@@ -41,6 +41,12 @@ public class SetupFormTests {
                 "Autodesk", "Revit", "Addins", "2026", "ArchThermalStudio.addin")));
             Assert.Equal("VELVITEC for Revit 2026", engine.RegistrationText(2026, "DisplayName"));
             Assert.StartsWith("Installed for Revit 2026. ", Field<Label>(form, "status").Text);
+            // An index in lowercase hex installs too, the second time over its existing release folder.
+            var lowercase = Program.ReadPayload(2026);
+            lowercase.ForEach(file => file.Hash = file.Hash.ToLowerInvariant());
+            for (var time = 0; time < 2; time++)
+                engine.Install(new Dictionary<int, List<PayloadFile>> { { 2026, lowercase } },
+                    new Dictionary<int, string> { { 2026, RevitFolder(2026) } }, null);
         }
     }
     [Fact]
