@@ -500,8 +500,8 @@ namespace ElriFen
                     writer.WriteAttributeString("Type", "Application");
                     writer.WriteElementString("Name", "VELVITEC - Level up Tool");
                     writer.WriteElementString("Assembly", assembly);
-                    writer.WriteElementString("FullClassName", "ArchThermalStudio.App");
-                    writer.WriteElementString("AddInId", "B84F7691-37E4-428E-B962-4D3E0213B44B");
+                    writer.WriteElementString("FullClassName", Program.ClassName);
+                    writer.WriteElementString("AddInId", Program.AddInId);
                     writer.WriteElementString("AllowLoadingIntoExistingSession", "No");
                     writer.WriteElementString("VendorId", "FWZ");
                     writer.WriteElementString("VendorDescription", "BELSALIA - VelviTec for Revit " + year);
@@ -572,7 +572,7 @@ namespace ElriFen
         {
             var values = new Dictionary<string, RegistrationValue>();
             values["DisplayName"] = StringValue("VELVITEC for Revit " + year);
-            values["DisplayVersion"] = StringValue("17.3.2");
+            values["DisplayVersion"] = StringValue(Program.Version);
             values["Publisher"] = StringValue("BELSALIA");
             values["InstallLocation"] = StringValue(directory);
             values["UninstallString"] = StringValue("\"" + setup + "\" --uninstall " + year);

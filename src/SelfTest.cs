@@ -31,7 +31,7 @@ namespace ElriFen {
     // Years absent from Program.Years would make later packages[year] lookups throw, and that
     // surfaces as a FAIL.
     Dictionary<int,List<PayloadFile>> packages=Program.Years.ToDictionary(y=>y,Program.ReadPayload);
-    foreach(int year in Program.Years)Check(packages[year].Count==4,"Allowlisted payload count "+year);
+    foreach(int year in Program.Years)Check(packages[year].Count==Program.Allowed.Length,"Allowlisted payload count "+year);
     // The second delegate accepts only "custom-<year>" paths and rejects every path for 2026.
     // Discovery must therefore skip "wrong-year" and leave 2026 null.
     var found=Program.Discover(y=>new[]{"wrong-year","custom-"+y},(p,y)=>y!=2026&&p=="custom-"+y);
@@ -67,7 +67,7 @@ namespace ElriFen {
     var update=Clone(packages);
     // Flipping the last byte of one DLL and recomputing its hash gives a package that is still
     // valid but differs in content. That forces the update onto a new version directory.
-    foreach(int year in new[]{2025,2027}){var changed=update[year].Single(f=>f.Name=="ArchThermalStudio_v17.dll");changed.Bytes[changed.Bytes.Length-1]^=1;changed.Hash=Program.Hash(changed.Bytes);}
+    foreach(int year in new[]{2025,2027}){var changed=update[year].Single(f=>f.Name==Program.MainDll);changed.Bytes[changed.Bytes.Length-1]^=1;changed.Hash=Program.Hash(changed.Bytes);}
     // The failure is injected after the 2027 registration, so by then both manifests have already
     // been rewritten. Rollback has to undo both of them, not just the year that failed.
     Check(Fails(()=>engine.Install(update,Selection(2025,2027),"after-registration-2027")),"Update failure after both manifests injected");
@@ -76,7 +76,7 @@ namespace ElriFen {
     var updated=engine.Install(update,Selection(2025),null);
     Check(updated[2025]!=first[2025],"Updated DLL uses new version directory");
     Check(bytes2027.SequenceEqual(File.ReadAllBytes(engine.Manifest(2027))),"Unchecked existing installation remains unchanged");
-    Check(File.Exists(Path.Combine(first[2025],"ArchThermalStudio_v17.dll")),"Previous payload retained for recovery");
+    Check(File.Exists(Path.Combine(first[2025],Program.MainDll)),"Previous payload retained for recovery");
     // Reinstalling the original packages must reproduce the first 2025 manifest byte-for-byte.
     engine.Install(packages,Selection(2025),null);
     Check(bytes2025.SequenceEqual(File.ReadAllBytes(engine.Manifest(2025))),"Repeated install remains valid");
@@ -84,7 +84,7 @@ namespace ElriFen {
     Check(engine.OwnedManifest(engine.Manifest(2026)),"Third version can be installed independently");
     // Only the ClientId is swapped, so the manifest stays well-formed but is no longer owned. The
     // install must refuse it before touching 2025.
-    string unrelated=File.ReadAllText(engine.Manifest(2027)).Replace("B84F7691-37E4-428E-B962-4D3E0213B44B","00000000-0000-0000-0000-000000000001");
+    string unrelated=File.ReadAllText(engine.Manifest(2027)).Replace(Program.AddInId,"00000000-0000-0000-0000-000000000001");
     File.WriteAllText(engine.Manifest(2027),unrelated);
     Check(Fails(()=>engine.Install(update,Selection(2025,2027),null)),"Unrelated second manifest blocks whole installation");
     Check(bytes2025.SequenceEqual(File.ReadAllBytes(engine.Manifest(2025))),"Ownership preflight preserves first version");
@@ -93,13 +93,13 @@ namespace ElriFen {
     File.WriteAllBytes(engine.Manifest(2027),bytes2027);
     // Starts from the restored original bytes, so the class name is the only difference between
     // this manifest and an owned one.
-    File.WriteAllText(engine.Manifest(2027),File.ReadAllText(engine.Manifest(2027)).Replace("ArchThermalStudio.App","Other.App"));
+    File.WriteAllText(engine.Manifest(2027),File.ReadAllText(engine.Manifest(2027)).Replace(Program.ClassName,"Other.App"));
     Check(!engine.OwnedManifest(engine.Manifest(2027)),"Class ownership checked");
     // Rewrite fixture and replace class ownership with wrong directory ownership.
     File.WriteAllBytes(engine.Manifest(2027),bytes2027);
     // Points Assembly at the right file name in a directory other than the year's payload
     // directory. Ownership must fail on the directory alone.
-    var wrongDir=new System.Xml.XmlDocument();wrongDir.Load(engine.Manifest(2027));wrongDir.SelectSingleNode("/RevitAddIns/AddIn/Assembly").InnerText=Path.Combine(root,"ArchThermalStudio_v17.dll");wrongDir.Save(engine.Manifest(2027));
+    var wrongDir=new System.Xml.XmlDocument();wrongDir.Load(engine.Manifest(2027));wrongDir.SelectSingleNode("/RevitAddIns/AddIn/Assembly").InnerText=Path.Combine(root,Program.MainDll);wrongDir.Save(engine.Manifest(2027));
     Check(!engine.OwnedManifest(engine.Manifest(2027)),"Assembly directory ownership checked");
     // Restores the owned 2027 manifest; the uninstall checks that follow compare against these
     // bytes.
@@ -123,7 +123,7 @@ namespace ElriFen {
     CheckLiveUpdates(root,packages,update);CheckLegacyMigration(root,packages);
     // Exit code 0 means pass. Every exception path returns 1 and, once the root exists, writes the
     // exception to the report.
-    File.WriteAllText(result,"PASS: "+count+" checks.\r\nPayload version: 17.3.2\r\nVersions: 2025, 2026, 2027\r\nScope: "+root+"\r\nNo live Revit registration or user registry changes. Registry rollback tested with an isolated in-memory store.\r\n",System.Text.Encoding.UTF8);return 0;
+    File.WriteAllText(result,"PASS: "+count+" checks.\r\nPayload version: "+Program.Version+"\r\nVersions: 2025, 2026, 2027\r\nScope: "+root+"\r\nNo live Revit registration or user registry changes. Registry rollback tested with an isolated in-memory store.\r\n",System.Text.Encoding.UTF8);return 0;
    }catch(Exception ex){if(result!=null)File.WriteAllText(result,"FAIL after "+count+" checks\r\n"+ex,System.Text.Encoding.UTF8);return 1;}
   }
   /// <summary>
@@ -172,7 +172,7 @@ namespace ElriFen {
    // Four single-field variants of the legacy XML: a foreign ClientId, a foreign VendorId, a
    // different DLL name, and an extra AddInId that makes the identity ambiguous. Each one on its
    // own must fail ownership.
-   foreach(string unsafeCandidate in new[]{System.Text.Encoding.UTF8.GetString(before).Replace("B84F7691-37E4-428E-B962-4D3E0213B44B","00000000-0000-0000-0000-000000000001"),System.Text.Encoding.UTF8.GetString(before).Replace("<VendorId>FWZ</VendorId>","<VendorId>OTHER</VendorId>"),System.Text.Encoding.UTF8.GetString(before).Replace("ArchThermalStudio_v12.dll","Other.dll"),System.Text.Encoding.UTF8.GetString(before).Replace("</ClientId>","</ClientId><AddInId>B84F7691-37E4-428E-B962-4D3E0213B44B</AddInId>")}){
+   foreach(string unsafeCandidate in new[]{System.Text.Encoding.UTF8.GetString(before).Replace(Program.AddInId,"00000000-0000-0000-0000-000000000001"),System.Text.Encoding.UTF8.GetString(before).Replace("<VendorId>FWZ</VendorId>","<VendorId>OTHER</VendorId>"),System.Text.Encoding.UTF8.GetString(before).Replace("ArchThermalStudio_v12.dll","Other.dll"),System.Text.Encoding.UTF8.GetString(before).Replace("</ClientId>","</ClientId><AddInId>B84F7691-37E4-428E-B962-4D3E0213B44B</AddInId>")}){
     File.WriteAllText(legacy.Manifest(2025),unsafeCandidate);Check(!legacy.OwnedManifest(legacy.Manifest(2025)),"Foreign or ambiguous legacy registration rejected");
    }
    // Restores the migrated manifest so the legacy fixture ends in its installed state.

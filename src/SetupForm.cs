@@ -184,7 +184,7 @@ internal sealed class SetupForm : Form {
         versionLabel = Label("v1.0.0", 24, 392, 140, 22, 9F, FontStyle.Regular);
         versionLabel.TextAlign = ContentAlignment.MiddleLeft;
         Controls.Add(versionLabel);
-        hints.SetToolTip(versionLabel, "VELVITEC package 17.3.2");
+        hints.SetToolTip(versionLabel, "VELVITEC package " + Program.Version);
         // The timer is stopped before committing so each pause gives exactly one validation. The
         // false argument means no error text appears while typing.
         pathTimer.Tick += delegate {
