@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.InteropServices;
 using System.Security;
 using System.Security.Cryptography;
 using System.Text;
@@ -398,7 +397,7 @@ namespace ElriFen
             }
         }
 
-        internal void Uninstall(System.Collections.Generic.IEnumerable<int> selectedYears, string failAt)
+        internal void Uninstall(IEnumerable<int> selectedYears, string failAt)
         {
             // Duplicate years are collapsed so that each manifest is backed up and deleted once.
             var years = selectedYears.Distinct().OrderBy(y => y).ToArray();

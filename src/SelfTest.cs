@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text;
+using System.Xml;
 
 namespace ElriFen {
  internal static class SelfTest {
@@ -59,7 +61,7 @@ namespace ElriFen {
     Check(Fails(()=>engine.Install(packages,Selection(2025,2027),"after-registration-2027")),"Multi-version post-registration failure injected");
     foreach(int year in new[]{2025,2027}){Check(!File.Exists(engine.Manifest(year)),"First install manifest rollback "+year);Check(engine.RegistrationText(year,"DisplayName")==null,"First install registry rollback "+year);}
     var first=engine.Install(packages,Selection(2025,2027),null);
-    foreach(int year in first.Keys){Check(engine.OwnedManifest(engine.Manifest(year)),"First install ownership "+year);var doc=new System.Xml.XmlDocument();doc.Load(engine.Manifest(year));Check(doc.SelectSingleNode("/RevitAddIns/AddIn/AllowLoadingIntoExistingSession").InnerText=="No","New installation waits for next Revit session "+year);Check(first[year].Contains("Revit"+year),"API payload path separated "+year);foreach(var file in packages[year])Check(String.Equals(Program.Hash(File.ReadAllBytes(Path.Combine(first[year],file.Name))),file.Hash,StringComparison.OrdinalIgnoreCase),"Installed checksum "+year+" "+file.Name);Check(engine.RegistrationText(year,"UninstallString").EndsWith("--uninstall "+year),"Year-specific uninstall entry "+year);}
+    foreach(int year in first.Keys){Check(engine.OwnedManifest(engine.Manifest(year)),"First install ownership "+year);var doc=new XmlDocument();doc.Load(engine.Manifest(year));Check(doc.SelectSingleNode("/RevitAddIns/AddIn/AllowLoadingIntoExistingSession").InnerText=="No","New installation waits for next Revit session "+year);Check(first[year].Contains("Revit"+year),"API payload path separated "+year);foreach(var file in packages[year])Check(String.Equals(Program.Hash(File.ReadAllBytes(Path.Combine(first[year],file.Name))),file.Hash,StringComparison.OrdinalIgnoreCase),"Installed checksum "+year+" "+file.Name);Check(engine.RegistrationText(year,"UninstallString").EndsWith("--uninstall "+year),"Year-specific uninstall entry "+year);}
     Check(!File.Exists(engine.Manifest(2026)),"Unchecked version untouched");
     // These byte snapshots are the baseline for every later rollback and preservation check.
     byte[] bytes2025=File.ReadAllBytes(engine.Manifest(2025)),bytes2027=File.ReadAllBytes(engine.Manifest(2027));
@@ -99,7 +101,7 @@ namespace ElriFen {
     File.WriteAllBytes(engine.Manifest(2027),bytes2027);
     // Points Assembly at the right file name in a directory other than the year's payload
     // directory. Ownership must fail on the directory alone.
-    var wrongDir=new System.Xml.XmlDocument();wrongDir.Load(engine.Manifest(2027));wrongDir.SelectSingleNode("/RevitAddIns/AddIn/Assembly").InnerText=Path.Combine(root,Program.MainDll);wrongDir.Save(engine.Manifest(2027));
+    var wrongDir=new XmlDocument();wrongDir.Load(engine.Manifest(2027));wrongDir.SelectSingleNode("/RevitAddIns/AddIn/Assembly").InnerText=Path.Combine(root,Program.MainDll);wrongDir.Save(engine.Manifest(2027));
     Check(!engine.OwnedManifest(engine.Manifest(2027)),"Assembly directory ownership checked");
     // Restores the owned 2027 manifest; the uninstall checks that follow compare against these
     // bytes.
@@ -123,8 +125,8 @@ namespace ElriFen {
     CheckLiveUpdates(root,packages,update);CheckLegacyMigration(root,packages);
     // Exit code 0 means pass. Every exception path returns 1 and, once the root exists, writes the
     // exception to the report.
-    File.WriteAllText(result,"PASS: "+count+" checks.\r\nPayload version: "+Program.Version+"\r\nVersions: 2025, 2026, 2027\r\nScope: "+root+"\r\nNo live Revit registration or user registry changes. Registry rollback tested with an isolated in-memory store.\r\n",System.Text.Encoding.UTF8);return 0;
-   }catch(Exception ex){if(result!=null)File.WriteAllText(result,"FAIL after "+count+" checks\r\n"+ex,System.Text.Encoding.UTF8);return 1;}
+    File.WriteAllText(result,"PASS: "+count+" checks.\r\nPayload version: "+Program.Version+"\r\nVersions: 2025, 2026, 2027\r\nScope: "+root+"\r\nNo live Revit registration or user registry changes. Registry rollback tested with an isolated in-memory store.\r\n",Encoding.UTF8);return 0;
+   }catch(Exception ex){if(result!=null)File.WriteAllText(result,"FAIL after "+count+" checks\r\n"+ex,Encoding.UTF8);return 1;}
   }
   /// <summary>
   /// Runs in its own subfolder of root, so the manifests written by the main run are not affected.
@@ -142,7 +144,7 @@ namespace ElriFen {
     foreach(int year in first.Keys){
      Check(second[year]!=first[year],"Live update has a separate directory "+year);
      foreach(var file in packages[year])Check(String.Equals(Program.Hash(File.ReadAllBytes(Path.Combine(first[year],file.Name))),file.Hash,StringComparison.OrdinalIgnoreCase),"Loaded payload is preserved "+year+" "+file.Name);
-     var doc=new System.Xml.XmlDocument();doc.Load(live.Manifest(year));Check(doc.SelectSingleNode("/RevitAddIns/AddIn/AllowLoadingIntoExistingSession").InnerText=="No","Live update cannot hot-load "+year);
+     var doc=new XmlDocument();doc.Load(live.Manifest(year));Check(doc.SelectSingleNode("/RevitAddIns/AddIn/AllowLoadingIntoExistingSession").InnerText=="No","Live update cannot hot-load "+year);
     }
     byte[] before=File.ReadAllBytes(live.Manifest(2025));
     Check(Fails(()=>live.Install(packages,Selection(2025),"after-registration-2025")),"Live rollback failure injected with old files locked");
@@ -156,7 +158,7 @@ namespace ElriFen {
    // The plain-text content is not a real assembly. It only lets the test detect whether migration
    // rewrote or removed the old file.
    string oldDll=Path.Combine(legacy.ApplicationRoot,"ArchThermalStudio_v12.dll");File.WriteAllText(oldDll,"old loaded payload remains untouched");
-   var doc=new System.Xml.XmlDocument();doc.LoadXml("<RevitAddIns><AddIn Type=\"Application\"><Name>ArchThermal Studio</Name><Assembly/><FullClassName>ArchThermalStudio.App</FullClassName><ClientId>B84F7691-37E4-428E-B962-4D3E0213B44B</ClientId><VendorId>FWZ</VendorId></AddIn></RevitAddIns>");
+   var doc=new XmlDocument();doc.LoadXml("<RevitAddIns><AddIn Type=\"Application\"><Name>ArchThermal Studio</Name><Assembly/><FullClassName>ArchThermalStudio.App</FullClassName><ClientId>B84F7691-37E4-428E-B962-4D3E0213B44B</ClientId><VendorId>FWZ</VendorId></AddIn></RevitAddIns>");
    doc.SelectSingleNode("/RevitAddIns/AddIn/Assembly").InnerText=oldDll;doc.Save(legacy.Manifest(2025));
    // Captured before any install attempt, so a failed migration can be compared byte-for-byte
    // against the original XML.
@@ -172,7 +174,7 @@ namespace ElriFen {
    // Four single-field variants of the legacy XML: a foreign ClientId, a foreign VendorId, a
    // different DLL name, and an extra AddInId that makes the identity ambiguous. Each one on its
    // own must fail ownership.
-   foreach(string unsafeCandidate in new[]{System.Text.Encoding.UTF8.GetString(before).Replace(Program.AddInId,"00000000-0000-0000-0000-000000000001"),System.Text.Encoding.UTF8.GetString(before).Replace("<VendorId>FWZ</VendorId>","<VendorId>OTHER</VendorId>"),System.Text.Encoding.UTF8.GetString(before).Replace("ArchThermalStudio_v12.dll","Other.dll"),System.Text.Encoding.UTF8.GetString(before).Replace("</ClientId>","</ClientId><AddInId>B84F7691-37E4-428E-B962-4D3E0213B44B</AddInId>")}){
+   foreach(string unsafeCandidate in new[]{Encoding.UTF8.GetString(before).Replace(Program.AddInId,"00000000-0000-0000-0000-000000000001"),Encoding.UTF8.GetString(before).Replace("<VendorId>FWZ</VendorId>","<VendorId>OTHER</VendorId>"),Encoding.UTF8.GetString(before).Replace("ArchThermalStudio_v12.dll","Other.dll"),Encoding.UTF8.GetString(before).Replace("</ClientId>","</ClientId><AddInId>B84F7691-37E4-428E-B962-4D3E0213B44B</AddInId>")}){
     File.WriteAllText(legacy.Manifest(2025),unsafeCandidate);Check(!legacy.OwnedManifest(legacy.Manifest(2025)),"Foreign or ambiguous legacy registration rejected");
    }
    // Restores the migrated manifest so the legacy fixture ends in its installed state.
