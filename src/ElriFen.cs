@@ -110,11 +110,16 @@ namespace ElriFen
             // not duplicated.
             if (files == null || files.Count != Allowed.Length || files.Select(f => f.Name).Distinct().Count() != Allowed.Length ||
                 files.Any(f => !Allowed.Contains(f.Name))) throw new InvalidDataException("Package is incomplete or contains unexpected files.");
+            foreach (var file in files)
+                if (!HashMatches(file.Bytes, file.Hash))
+                    throw new InvalidDataException("Package integrity check failed: " + file.Name);
+        }
+
+        internal static bool HashMatches(byte[] bytes, string hash)
+        {
             // Hashes are compared as hex without regard to case, because Hash returns uppercase
             // while the index may hold either case.
-            foreach (var file in files)
-                if (!String.Equals(Hash(file.Bytes), file.Hash, StringComparison.OrdinalIgnoreCase))
-                    throw new InvalidDataException("Package integrity check failed: " + file.Name);
+            return String.Equals(Hash(bytes), hash, StringComparison.OrdinalIgnoreCase);
         }
 
         internal static string Hash(byte[] bytes)
@@ -351,7 +356,7 @@ namespace ElriFen
                     File.WriteAllBytes(target, file.Bytes);
                     // Each file is re-read after writing to catch disk or antivirus corruption
                     // before the release is published.
-                    if (!String.Equals(Program.Hash(File.ReadAllBytes(target)), file.Hash, StringComparison.OrdinalIgnoreCase)) throw new IOException("Extracted file failed integrity verification.");
+                    if (!Program.HashMatches(File.ReadAllBytes(target), file.Hash)) throw new IOException("Extracted file failed integrity verification.");
                 }
                 if (failAt == "after-extract-" + year) throw new IOException("Injected extraction failure.");
                 // An existing release folder is never overwritten, because an active manifest may
@@ -363,7 +368,7 @@ namespace ElriFen
                     foreach (var file in files)
                     {
                         var target = Path.Combine(release, file.Name);
-                        if (!File.Exists(target) || !String.Equals(Program.Hash(File.ReadAllBytes(target)), file.Hash, StringComparison.OrdinalIgnoreCase))
+                        if (!File.Exists(target) || !Program.HashMatches(File.ReadAllBytes(target), file.Hash))
                             throw new IOException("An installed package is damaged. No active installation was changed.");
                     }
                 }

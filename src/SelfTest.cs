@@ -61,7 +61,7 @@ namespace ElriFen {
     Check(Fails(()=>engine.Install(packages,Selection(2025,2027),"after-registration-2027")),"Multi-version post-registration failure injected");
     foreach(int year in new[]{2025,2027}){Check(!File.Exists(engine.Manifest(year)),"First install manifest rollback "+year);Check(engine.RegistrationText(year,"DisplayName")==null,"First install registry rollback "+year);}
     var first=engine.Install(packages,Selection(2025,2027),null);
-    foreach(int year in first.Keys){Check(engine.OwnedManifest(engine.Manifest(year)),"First install ownership "+year);var doc=new XmlDocument();doc.Load(engine.Manifest(year));Check(doc.SelectSingleNode("/RevitAddIns/AddIn/AllowLoadingIntoExistingSession").InnerText=="No","New installation waits for next Revit session "+year);Check(first[year].Contains("Revit"+year),"API payload path separated "+year);foreach(var file in packages[year])Check(String.Equals(Program.Hash(File.ReadAllBytes(Path.Combine(first[year],file.Name))),file.Hash,StringComparison.OrdinalIgnoreCase),"Installed checksum "+year+" "+file.Name);Check(engine.RegistrationText(year,"UninstallString").EndsWith("--uninstall "+year),"Year-specific uninstall entry "+year);}
+    foreach(int year in first.Keys){Check(engine.OwnedManifest(engine.Manifest(year)),"First install ownership "+year);var doc=new XmlDocument();doc.Load(engine.Manifest(year));Check(doc.SelectSingleNode("/RevitAddIns/AddIn/AllowLoadingIntoExistingSession").InnerText=="No","New installation waits for next Revit session "+year);Check(first[year].Contains("Revit"+year),"API payload path separated "+year);foreach(var file in packages[year])Check(Program.HashMatches(File.ReadAllBytes(Path.Combine(first[year],file.Name)),file.Hash),"Installed checksum "+year+" "+file.Name);Check(engine.RegistrationText(year,"UninstallString").EndsWith("--uninstall "+year),"Year-specific uninstall entry "+year);}
     Check(!File.Exists(engine.Manifest(2026)),"Unchecked version untouched");
     // These byte snapshots are the baseline for every later rollback and preservation check.
     byte[] bytes2025=File.ReadAllBytes(engine.Manifest(2025)),bytes2027=File.ReadAllBytes(engine.Manifest(2027));
@@ -143,7 +143,7 @@ namespace ElriFen {
     var second=live.Install(update,Selection(2025,2027),null);
     foreach(int year in first.Keys){
      Check(second[year]!=first[year],"Live update has a separate directory "+year);
-     foreach(var file in packages[year])Check(String.Equals(Program.Hash(File.ReadAllBytes(Path.Combine(first[year],file.Name))),file.Hash,StringComparison.OrdinalIgnoreCase),"Loaded payload is preserved "+year+" "+file.Name);
+     foreach(var file in packages[year])Check(Program.HashMatches(File.ReadAllBytes(Path.Combine(first[year],file.Name)),file.Hash),"Loaded payload is preserved "+year+" "+file.Name);
      var doc=new XmlDocument();doc.Load(live.Manifest(year));Check(doc.SelectSingleNode("/RevitAddIns/AddIn/AllowLoadingIntoExistingSession").InnerText=="No","Live update cannot hot-load "+year);
     }
     byte[] before=File.ReadAllBytes(live.Manifest(2025));
